@@ -160,7 +160,7 @@ namespace soldavex.ValheimMods {
           {
             // The command text is everything after the mod name and one separator character. For
             // example "haunted loglevel=Debug" gives "loglevel=Debug".
-            string command = lctext.Length > Haunted.LcMod.Length ? lctext.Substring(Haunted.LcMod.Length+1).Trim() : string.Empty;
+            string command = lctext.Length > Haunted.LcMod.Length ? text.Substring(Haunted.LcMod.Length+1).Trim() : string.Empty;
             Log.Debug(Mod+" Configuration command: " + command);
             if(command.Equals("config"))
             {
@@ -263,7 +263,7 @@ namespace soldavex.ValheimMods {
     {
       // This goes through all Harmony patches and removes the ones that this mod added.
       // Since it unpatches everything that's safe to do this in OnDestroy.
-      harmony.UnpatchSelf();
+      harmony.UnpatchAll(harmony.Id);
     }
     
     // A simple method to test Player state to ensure there's no camera or chat issues and they are alive.

@@ -1,0 +1,18 @@
+using UnityEngine;
+
+namespace soldavex.ValheimMods
+{
+  /// <summary>The game's prefabs by name and by hash.</summary>
+  public static class Utils
+  {
+    public static GameObject GetPrefab(string name)
+    {
+      return ZNetScene.instance.GetPrefab(name);
+    }
+
+    public static GameObject GetPrefabByHash(int hash)
+    {
+      return ZNetScene.instance.GetPrefab(hash);
+    }
+  }
+}
