@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using RWCustom;
-using HUD;
 using Random = UnityEngine.Random;
 namespace Haunted
 {

@@ -2,10 +2,7 @@ using System.Security;
 using System.Security.Permissions;
 using BepInEx;
 using UnityEngine;
-using MonoMod.RuntimeDetour;
-using Menu;
 
-using UnityEngine.Diagnostics;
 using System.Runtime;
 
 namespace Haunted

@@ -30,6 +30,20 @@ namespace UnityEngine
             return copy as T;
         }
 
+        /// <summary>The first component of type T on a live GameObject.</summary>
+        public static T FindObjectOfType<T>() where T : Object
+        {
+            foreach (GameObject go in GameObject.live)
+            {
+                T found = go.GetComponent<T>();
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+
         public static void Destroy(Object obj)
         {
             if (obj == null || obj.destroyed)
@@ -47,6 +61,7 @@ namespace UnityEngine
                     Destroy(c);
                 }
                 go.destroyed = true;
+                GameObject.live.Remove(go);
             }
             else if (obj is Component c)
             {
@@ -94,6 +109,24 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
+        /// <summary>The host's part of Unity's frame: Update on every enabled behaviour of an active object.</summary>
+        public static void RunUpdates()
+        {
+            foreach (GameObject go in GameObject.live.ToArray())
+            {
+                if (!go.activeInHierarchy)
+                {
+                    continue;
+                }
+                foreach (Component c in go.components.ToArray())
+                {
+                    if (c is MonoBehaviour b && b.enabled && !b.destroyed)
+                    {
+                        Call(b, "Update");
+                    }
+                }
+            }
+        }
     }
 
     public class Transform : Component
@@ -122,6 +155,7 @@ namespace UnityEngine
 
     public sealed class GameObject : Object
     {
+        internal static readonly List<GameObject> live = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
         bool activeSelfValue = true;
 
@@ -133,6 +167,7 @@ namespace UnityEngine
         {
             this.name = name;
             transform = new Transform { gameObject = this };
+            live.Add(this);
         }
 
         public bool activeSelf => activeSelfValue;
@@ -291,5 +326,31 @@ namespace UnityEngine
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine(message);
         public static void LogError(object message) => Console.Error.WriteLine(message);
+    }
+}
+
+namespace UnityEngine
+{
+    public class Texture2D : Object
+    {
+        public int width, height;
+
+        public Texture2D(int width, int height)
+        {
+            this.width = width;
+            this.height = height;
+        }
+
+        /// <summary>Takes a PNG file's size from its header; false when the data is no PNG.</summary>
+        public bool LoadImage(byte[] data)
+        {
+            if (data == null || data.Length < 24 || data[1] != 'P' || data[2] != 'N' || data[3] != 'G')
+            {
+                return false;
+            }
+            width = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19];
+            height = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
+            return true;
+        }
     }
 }
