@@ -331,6 +331,8 @@ namespace Haunted
             if (netControl == null)
             {
                 AI.Update();
+                // Under its AI the rat runs at full speed, reached over a few frames.
+                runSpeed = Custom.LerpAndTick(runSpeed, 1f, 0.1f, 0.05f);
                 // On a slope tile the rat cannot use, it occasionally (4% a frame) jumps to get
                 // unstuck.
                 if (room.GetTile(bodyChunks[0].pos + new Vector2(0, -10)).Terrain == Room.Tile.TerrainType.Slope && !room.aimap.TileAccessibleToCreature(mainBodyChunk.pos, Template) && UnityEngine.Random.value < 0.04 && (IsTileSolid(0, -1, 0) || IsTileSolid(0, 1, 0)))

@@ -121,6 +121,37 @@ namespace Haunted
             {
                 noiseRectionDelay--;
             }
+            AIModule urgent = base.utilityComparer.HighestUtilityModule();
+            currentUtility = base.utilityComparer.HighestUtility();
+            if (luredCounter > 0)
+            {
+                luredCounter--;
+            }
+            behavior = urgent == base.threatTracker ? Behavior.Flee : urgent == base.rainTracker ? Behavior.EscapeRain : lure != null && luredCounter > 0 ? Behavior.Lure : Behavior.Idle;
+            if (behavior == Behavior.Flee)
+            {
+                base.pathFinder.SetDestination(base.threatTracker.FleeTo(this.creature.pos, 1, 30, false));
+            }
+            else if (behavior == Behavior.EscapeRain && base.denFinder.GetDenPosition().HasValue)
+            {
+                base.pathFinder.SetDestination(base.denFinder.GetDenPosition().Value);
+            }
+            else if (behavior == Behavior.Lure)
+            {
+                base.pathFinder.SetDestination(rat.room.GetWorldCoordinate(lure.firstChunk.pos));
+            }
+            else if (behavior == Behavior.Idle)
+            {
+                // A new idle spot now and then, on a tile the rat can stand on; a more dominant
+                // rat it touched leads it instead.
+                WorldCoordinate testPos = rat.room.GetWorldCoordinate(new IntVector2(Random.Range(0, rat.room.TileWidth), Random.Range(0, rat.room.TileHeight)));
+                if (--idlePosCounter < 1 && rat.room.aimap.TileAccessibleToCreature(testPos, rat.Template))
+                {
+                    tempIdlePos = testPos;
+                    idlePosCounter = Random.Range(100, 400);
+                }
+                base.pathFinder.SetDestination(walkWithRat ?? tempIdlePos);
+            }
         }
 
         public override bool WantToStayInDenUntilEndOfCycle()

@@ -16,7 +16,7 @@ RainWorldGame game = new RainWorldGame();
 new GameObject("Futile").AddComponent<RainWorld>().processManager.currentMainLoop = game;
 StaticWorld.InitStaticWorld();
 Room room = game.LoadRoom("HAUNTED_ROOM", File.ReadAllText(map));
-Console.WriteLine($"Room {Path.GetFileName(map)}: {room.Width}x{room.Height} tiles; admins' server: {Haunted.HauntedClient.server.Value}");
+Console.WriteLine($"Room {Path.GetFileName(map)}: {room.TileWidth}x{room.TileHeight} tiles; admins' server: {Haunted.HauntedClient.server.Value}");
 
 Stopwatch clock = Stopwatch.StartNew();
 for (int tick = 1; ticks == 0 || tick <= ticks; tick++)

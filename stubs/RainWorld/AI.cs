@@ -404,9 +404,9 @@ public class ThreatTracker : AIModule
         Room room = Room;
         WorldCoordinate best = occupyTile;
         float bestScore = float.MaxValue;
-        for (int x = 0; x < room.Width; x++)
+        for (int x = 0; x < room.TileWidth; x++)
         {
-            for (int y = 0; y < room.Height; y++)
+            for (int y = 0; y < room.TileHeight; y++)
             {
                 WorldCoordinate c = room.GetWorldCoordinate(new IntVector2(x, y));
                 if (Custom.ManhattanDistance(c, occupyTile) > maximumDistance || !room.aimap.TileAccessibleToCreature(c, AI.creature.creatureTemplate))

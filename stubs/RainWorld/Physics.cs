@@ -297,6 +297,10 @@ public abstract class Creature : PhysicalObject
             shortcutDelay--;
         }
         base.Update(eu);
+        if (room != null)
+        {
+            abstractCreature.pos = room.GetWorldCoordinate(mainBodyChunk.pos);
+        }
         foreach (Grasp g in grasps)
         {
             if (g != null)

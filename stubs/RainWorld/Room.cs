@@ -82,10 +82,10 @@ public class AImap
     public AImap(Room room)
     {
         this.room = room;
-        tiles = new AItile[room.Width, room.Height];
-        for (int x = 0; x < room.Width; x++)
+        tiles = new AItile[room.TileWidth, room.TileHeight];
+        for (int x = 0; x < room.TileWidth; x++)
         {
-            for (int y = 0; y < room.Height; y++)
+            for (int y = 0; y < room.TileHeight; y++)
             {
                 tiles[x, y] = new AItile(Accessibility(x, y));
             }
@@ -115,7 +115,7 @@ public class AImap
         return room.GetTile(x - 1, y).Solid || room.GetTile(x + 1, y).Solid ? AItile.Accessibility.Wall : AItile.Accessibility.Air;
     }
 
-    public AItile getAItile(IntVector2 pos) => pos.x >= 0 && pos.y >= 0 && pos.x < room.Width && pos.y < room.Height ? tiles[pos.x, pos.y] : new AItile(AItile.Accessibility.Solid);
+    public AItile getAItile(IntVector2 pos) => pos.x >= 0 && pos.y >= 0 && pos.x < room.TileWidth && pos.y < room.TileHeight ? tiles[pos.x, pos.y] : new AItile(AItile.Accessibility.Solid);
     public AItile getAItile(Vector2 pos) => getAItile(room.GetTilePosition(pos));
     public AItile getAItile(WorldCoordinate pos) => getAItile(pos.Tile);
     public bool TileAccessibleToCreature(IntVector2 pos, CreatureTemplate template) => template.AccessibilityResistance(getAItile(pos).acc).Allowed;
@@ -151,7 +151,7 @@ public class Room
     public World world;
     public AbstractRoom abstractRoom;
     public AImap aimap;
-    public readonly int Width, Height;
+    public readonly int TileWidth, TileHeight;
     readonly Tile[,] tiles;
     readonly Dictionary<IntVector2, ShortcutData> shortcuts = new Dictionary<IntVector2, ShortcutData>();
     public float floatWaterLevel = float.MinValue;
@@ -165,14 +165,14 @@ public class Room
         world = game.world;
         this.abstractRoom = abstractRoom;
         abstractRoom.realizedRoom = this;
-        Height = map.Length;
-        Width = map.Max(l => l.Length);
-        tiles = new Tile[Width, Height];
+        TileHeight = map.Length;
+        TileWidth = map.Max(l => l.Length);
+        tiles = new Tile[TileWidth, TileHeight];
         Dictionary<char, List<IntVector2>> ends = new Dictionary<char, List<IntVector2>>();
-        for (int y = 0; y < Height; y++)
+        for (int y = 0; y < TileHeight; y++)
         {
-            string line = map[Height - 1 - y];
-            for (int x = 0; x < Width; x++)
+            string line = map[TileHeight - 1 - y];
+            for (int x = 0; x < TileWidth; x++)
             {
                 char c = x < line.Length ? line[x] : '#';
                 Tile t = tiles[x, y] = new Tile { X = x, Y = y };
@@ -213,9 +213,9 @@ public class Room
     /// <summary>Places what the map's letters name: creatures realized in the room, the player first among the game's players.</summary>
     public void PlaceMapContent(string[] map)
     {
-        for (int y = 0; y < Height; y++)
+        for (int y = 0; y < TileHeight; y++)
         {
-            string line = map[Height - 1 - y];
+            string line = map[TileHeight - 1 - y];
             for (int x = 0; x < line.Length; x++)
             {
                 WorldCoordinate pos = new WorldCoordinate(abstractRoom.index, x, y, -1);
@@ -241,7 +241,7 @@ public class Room
         }
     }
 
-    public Tile GetTile(int x, int y) => x >= 0 && y >= 0 && x < Width && y < Height ? tiles[x, y] : new Tile { X = x, Y = y, Terrain = Tile.TerrainType.Solid };
+    public Tile GetTile(int x, int y) => x >= 0 && y >= 0 && x < TileWidth && y < TileHeight ? tiles[x, y] : new Tile { X = x, Y = y, Terrain = Tile.TerrainType.Solid };
     public Tile GetTile(IntVector2 pos) => GetTile(pos.x, pos.y);
     public Tile GetTile(Vector2 pos) => GetTile(GetTilePosition(pos));
     public Tile GetTile(WorldCoordinate pos) => GetTile(pos.x, pos.y);
