@@ -99,7 +99,7 @@ public class AImap
         {
             return AItile.Accessibility.Solid;
         }
-        bool below = room.GetTile(x, y - 1).Solid || room.GetTile(x, y - 1).Terrain == Room.Tile.TerrainType.Floor;
+        bool below = room.GetTile(x, y - 1).Terrain != Room.Tile.TerrainType.Air;
         if ((room.GetTile(x - 1, y).Solid && room.GetTile(x + 1, y).Solid) || (room.GetTile(x, y + 1).Solid && room.GetTile(x, y - 1).Solid))
         {
             return AItile.Accessibility.Corridor;
