@@ -168,14 +168,12 @@ public class Spear : Weapon
     public Creature stuckInCreature;
     readonly List<PhysicalObject> passedThrough = new List<PhysicalObject>();
 
-    public Spear(AbstractPhysicalObject abstractPhysicalObject, World world) : base(abstractPhysicalObject)
-    {
-        gravity = 0.4f;
-    }
+    public Spear(AbstractPhysicalObject abstractPhysicalObject, World world) : base(abstractPhysicalObject) { }
 
     /// <summary>Flying, it passes through small creatures and stops in any other that can be hit.</summary>
     public override void Update(bool eu)
     {
+        gravity = mode == Mode.Thrown ? 0f : 0.4f;
         base.Update(eu);
         if (stuckInCreature != null)
         {
