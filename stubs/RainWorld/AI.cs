@@ -10,7 +10,7 @@ using UnityEngine;
 
 public struct MovementConnection
 {
-    public enum MovementType { Standard, OpenDiagonal, ReachOverGap, ReachUp, ReachDown, SemiDiagonalReach, DropToFloor, DropToClimb, DropToWater, Slope, ShortCut, NPCTransportation, RegionTransportation, OutsideRoom, BetweenRooms }
+    public enum MovementType { Standard, OpenDiagonal, ReachOverGap, ReachUp, ReachDown, SemiDiagonalReach, DropToFloor, DropToWater, Slope, ShortCut, NPCTransportation }
     public MovementType type;
     public WorldCoordinate startCoord, destinationCoord;
     public int distance;

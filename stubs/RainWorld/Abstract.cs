@@ -62,7 +62,7 @@ public class TileConnectionResistance
 
 public class CreatureCommunities
 {
-    public enum CommunityID { None, All, Scavengers, Lizards, Cicadas, GarbageWorms, Deer, JetFish }
+    public enum CommunityID { None, All, Lizards }
 }
 
 public class CreatureTemplate
@@ -79,7 +79,7 @@ public class CreatureTemplate
 
     public struct Relationship
     {
-        public enum Type { DoesntTrack, Ignores, Eats, Afraid, Attacks, Uncomfortable, StayOutOfWay, AgressiveRival, SocialDependent, Antagonizes, PlaysWith }
+        public enum Type { DoesntTrack, Ignores, Eats, Afraid, Attacks, Uncomfortable, StayOutOfWay }
         public Type type;
         public float intensity;
         public Relationship(Type type, float intensity) { this.type = type; this.intensity = intensity; }
@@ -245,7 +245,7 @@ public class AbstractWorldEntity
 
 public class AbstractPhysicalObject : AbstractWorldEntity
 {
-    public enum AbstractObjectType { Creature, Rock, Spear, FlyLure, DangleFruit }
+    public enum AbstractObjectType { Creature, Rock, Spear, FlyLure }
 
     public class AbstractObjectStick
     {

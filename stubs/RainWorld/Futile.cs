@@ -127,7 +127,7 @@ public class FAtlasManager
     public FAtlasManager()
     {
         FAtlas game = new FAtlas("rainWorld", new Texture2D(64, 64));
-        foreach (string name in new[] { "Circle20", "FlyBody", "FlyEyes", "Futile_White", "pixel", "LizardScaleA0", "SpiderLeg0A" })
+        foreach (string name in new[] { "Circle20", "FlyBody", "FlyEyes", "Futile_White", "pixel", "LizardScaleA0" })
         {
             game.AddElement(name, new Rect(0, 0, 20, 20));
         }

@@ -234,7 +234,6 @@ public abstract class PhysicalObject : UpdatableAndDeletable
     public virtual void Collide(PhysicalObject otherObject, int myChunk, int otherChunk) { }
     public virtual void TerrainImpact(int chunk, IntVector2 direction, float speed, bool firstContact) { }
     public virtual void Grabbed(Creature.Grasp grasp) => grabbedBy.Add(grasp);
-    public virtual void HitByWeapon(Weapon weapon) { }
 }
 
 public abstract class Creature : PhysicalObject

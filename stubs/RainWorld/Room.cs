@@ -501,7 +501,7 @@ public class RoomCamera
     public RoomCamera(RainWorldGame game)
     {
         this.game = game;
-        foreach (string name in new[] { "Shadows", "BackgroundShortcuts", "Background", "Midground", "Items", "Foreground", "ForegroundLights", "Shortcuts", "Water", "GrabShaders", "Bloom", "HUD", "HUD2" })
+        foreach (string name in new[] { "Background", "Midground", "Foreground", "HUD" })
         {
             containers[name] = new FContainer();
         }

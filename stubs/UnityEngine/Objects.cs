@@ -14,8 +14,6 @@ namespace UnityEngine
 
         public static implicit operator bool(Object o) => o is not null && !o.destroyed;
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, Vector3.zero, Quaternion.identity);
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             if (original is not GameObject go)
@@ -138,8 +136,6 @@ namespace UnityEngine
         Transform parentTransform;
 
         public Vector3 forward => rotation * Vector3.forward;
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
 
         public Transform parent
         {
@@ -324,8 +320,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.Error.WriteLine(message);
     }
 }
 

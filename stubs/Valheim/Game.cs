@@ -10,7 +10,7 @@ public class HitData
 
     public struct DamageModifiers
     {
-        public DamageModifier m_blunt, m_slash, m_pierce, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+        public DamageModifier m_blunt, m_fire, m_frost;
     }
 }
 
@@ -41,7 +41,6 @@ public class Character : MonoBehaviour
         m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed);
     }
 
-    public bool IsTamed() => m_tamed;
     public long GetOwner() => m_nview.GetZDO().GetOwner();
     public string GetHoverName() => Localization.instance.Localize(m_name);
 }

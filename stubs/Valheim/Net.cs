@@ -30,7 +30,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
     public long UserID { get; }
     public uint ID { get; }
-    public static ZDOID None => default;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
