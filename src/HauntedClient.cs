@@ -33,6 +33,7 @@ namespace Haunted
         private Task connecting;
         private int retryDelay;
         private readonly StringBuilder received = new StringBuilder();
+        private readonly byte[] buffer = new byte[4096];
 
         public static bool GetBoolBit(int value, int bit)
         {
@@ -69,7 +70,6 @@ namespace Haunted
                     Drop();
                     return;
                 }
-                byte[] buffer = new byte[4096];
                 while (client.Available > 0)
                 {
                     int read = client.GetStream().Read(buffer, 0, Math.Min(buffer.Length, client.Available));

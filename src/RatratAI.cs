@@ -132,9 +132,13 @@ namespace Haunted
             {
                 base.pathFinder.SetDestination(base.threatTracker.FleeTo(this.creature.pos, 1, 30, false));
             }
-            else if (behavior == Behavior.EscapeRain && base.denFinder.GetDenPosition().HasValue)
+            else if (behavior == Behavior.EscapeRain)
             {
-                base.pathFinder.SetDestination(base.denFinder.GetDenPosition().Value);
+                WorldCoordinate? den = base.denFinder.GetDenPosition();
+                if (den.HasValue)
+                {
+                    base.pathFinder.SetDestination(den.Value);
+                }
             }
             else if (behavior == Behavior.Lure)
             {

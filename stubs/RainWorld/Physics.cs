@@ -85,10 +85,14 @@ public class BodyChunk
                 vel.x *= Mathf.Clamp(owner.surfaceFriction * 2f, 0f, 1f);
             }
         }
-        else if (room.GetTile(new Vector2(pos.x, pos.y + rad)).Solid)
+        else
         {
-            pos.y = room.GetTilePosition(new Vector2(pos.x, pos.y + rad)).y * 20f - rad;
-            Impact(new IntVector2(0, 1), ref vel.y);
+            IntVector2 above = room.GetTilePosition(new Vector2(pos.x, pos.y + rad));
+            if (room.GetTile(above).Solid)
+            {
+                pos.y = above.y * 20f - rad;
+                Impact(new IntVector2(0, 1), ref vel.y);
+            }
         }
         int side = vel.x >= 0f ? 1 : -1;
         IntVector2 wall = room.GetTilePosition(new Vector2(pos.x + side * rad, pos.y));
