@@ -3,11 +3,8 @@ namespace Haunted
     /// <summary>The Ancient's AI, started by InitiateAIPatch once the body exists.</summary>
     public class AncientAI : ArtificialIntelligence
     {
-        public Ancient ancient;
-
         public AncientAI(AbstractCreature creature, World world) : base(creature, world)
         {
-            this.ancient = creature.realizedCreature as Ancient;
         }
     }
 }

@@ -27,11 +27,13 @@ namespace Haunted
             }
             else
             {
-                using JsonDocument json = JsonDocument.Parse(data);
-                foreach (JsonProperty frame in json.RootElement.GetProperty("frames").EnumerateObject())
+                using (JsonDocument json = JsonDocument.Parse(data))
                 {
-                    JsonElement r = frame.Value.GetProperty("frame");
-                    atlas.AddElement(Path.GetFileNameWithoutExtension(frame.Name), new Rect(r.GetProperty("x").GetSingle(), r.GetProperty("y").GetSingle(), r.GetProperty("w").GetSingle(), r.GetProperty("h").GetSingle()));
+                    foreach (JsonProperty frame in json.RootElement.GetProperty("frames").EnumerateObject())
+                    {
+                        JsonElement r = frame.Value.GetProperty("frame");
+                        atlas.AddElement(Path.GetFileNameWithoutExtension(frame.Name), new Rect(r.GetProperty("x").GetSingle(), r.GetProperty("y").GetSingle(), r.GetProperty("w").GetSingle(), r.GetProperty("h").GetSingle()));
+                    }
                 }
             }
             Futile.atlasManager.AddAtlas(atlas);
@@ -40,14 +42,18 @@ namespace Haunted
 
         private static byte[] Read(string resource)
         {
-            using Stream stream = typeof(CustomAtlases).Assembly.GetManifestResourceStream(resource);
-            if (stream == null)
+            using (Stream stream = typeof(CustomAtlases).Assembly.GetManifestResourceStream(resource))
             {
-                return null;
+                if (stream == null)
+                {
+                    return null;
+                }
+                using (MemoryStream memory = new MemoryStream())
+                {
+                    stream.CopyTo(memory);
+                    return memory.ToArray();
+                }
             }
-            using MemoryStream memory = new MemoryStream();
-            stream.CopyTo(memory);
-            return memory.ToArray();
         }
     }
 }

@@ -116,7 +116,10 @@ namespace Haunted
 
         private void OnDestroy()
         {
-            client?.Close();
+            if (client != null)
+            {
+                client.Close();
+            }
         }
 
         /// <summary>Carries out one line from the server; a line it cannot read changes nothing and is logged.</summary>
@@ -135,7 +138,8 @@ namespace Haunted
             else if (words.Length == 2 && words[0] == "leave" && admin != null)
             {
                 connectedAdmins.Remove(admin);
-                if (admin.netPlayer.realizedCreature is Ratrat rat)
+                Ratrat rat = admin.netPlayer.realizedCreature as Ratrat;
+                if (rat != null)
                 {
                     rat.netControl = null;
                 }
@@ -149,7 +153,8 @@ namespace Haunted
         /// <summary>Spawns the creature in the local player's room, on the tile beside the player if it is open.</summary>
         private static void Join(string name, CreatureTemplate.Type type)
         {
-            RainWorldGame game = FindObjectOfType<RainWorld>()?.processManager.currentMainLoop as RainWorldGame;
+            RainWorld rainWorld = FindObjectOfType<RainWorld>();
+            RainWorldGame game = rainWorld != null ? rainWorld.processManager.currentMainLoop as RainWorldGame : null;
             Creature player = game != null && game.Players.Count > 0 ? game.Players[0].realizedCreature : null;
             if (player == null || player.room == null)
             {
@@ -167,7 +172,8 @@ namespace Haunted
             creature.RealizeInRoom();
             AdminProfile admin = new AdminProfile { name = name, netPlayer = creature };
             connectedAdmins.Add(admin);
-            if (creature.realizedCreature is Ratrat rat)
+            Ratrat rat = creature.realizedCreature as Ratrat;
+            if (rat != null)
             {
                 rat.netControl = new Ratrat.NetControl(admin);
             }

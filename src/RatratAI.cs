@@ -147,7 +147,11 @@ namespace Haunted
             else if (behavior == Behavior.Idle)
             {
                 // A new idle spot now and then, on a tile the rat can stand on; a more dominant
-                // rat it touched leads it instead.
+                // rat it touched leads it instead, until the rat has got to where they went.
+                if (walkWithRat.HasValue && Custom.ManhattanDistance(this.creature.pos, walkWithRat.Value) < 4)
+                {
+                    walkWithRat = null;
+                }
                 WorldCoordinate testPos = rat.room.GetWorldCoordinate(new IntVector2(Random.Range(0, rat.room.TileWidth), Random.Range(0, rat.room.TileHeight)));
                 if (--idlePosCounter < 1 && rat.room.aimap.TileAccessibleToCreature(testPos, rat.Template))
                 {

@@ -11,7 +11,7 @@ GameObject manager = new GameObject("BepInEx_Manager");
 manager.AddComponent<Haunted>();
 player.OnSpawned();
 System.Console.WriteLine("Config file: " + System.IO.Path.Combine(Paths.ConfigPath, "soldavex.valheim_mod.haunted.cfg"));
-System.Console.WriteLine("Night. Commands: key [Key], console <line>, morning, evening, spawned, reload, list, quit");
+System.Console.WriteLine("Night. Commands: key [Key ...], console <line>, morning, evening, spawned, reload, list, quit");
 
 string line;
 while ((line = System.Console.ReadLine()) != null)
@@ -20,10 +20,24 @@ while ((line = System.Console.ReadLine()) != null)
     switch (words[0])
     {
         case "key":
-            KeyCode key = words.Length > 1 ? Enum.Parse<KeyCode>(words[1], true) : KeyCode.H;
-            Input.Press(key);
+            // Every key named is held together for one frame.
+            string[] names = words.Length > 1 ? words[1].Split(' ', StringSplitOptions.RemoveEmptyEntries) : new[] { "H" };
+            string unknown = names.FirstOrDefault(n => !Enum.TryParse(n, true, out KeyCode _));
+            if (unknown != null)
+            {
+                System.Console.WriteLine("Unknown key " + unknown);
+                break;
+            }
+            KeyCode[] keys = names.Select(n => Enum.Parse<KeyCode>(n, true)).ToArray();
+            foreach (KeyCode key in keys)
+            {
+                Input.Press(key);
+            }
             ValheimWorld.Frame();
-            Input.Release(key);
+            foreach (KeyCode key in keys)
+            {
+                Input.Release(key);
+            }
             break;
         case "console":
             global::Console.instance.TryRunCommand(words.Length > 1 ? words[1] : "");

@@ -5,7 +5,6 @@ using System;
 using System.IO;
 using System.Reflection;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using UnityEngine;
 
 namespace BepInEx
@@ -13,22 +12,14 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.Version = Version;
-        }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; }
         public string GUID { get; }
-        public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute
     {
-        public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
-        public string ProcessName { get; }
+        public BepInProcess(string ProcessName) { }
     }
 
     public static class Paths
@@ -48,13 +39,11 @@ namespace BepInEx
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
             Info = new PluginInfo { Metadata = metadata };
-            Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false);
         }
 
         public PluginInfo Info { get; }
         public ConfigFile Config { get; }
-        protected ManualLogSource Logger { get; }
     }
 }
 
@@ -63,7 +52,7 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63
+        Info = 16, Debug = 32
     }
 
     public class ManualLogSource

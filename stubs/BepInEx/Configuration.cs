@@ -56,8 +56,6 @@ namespace BepInEx.Configuration
             value = defaultValue;
         }
 
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get { return value; }
@@ -68,7 +66,6 @@ namespace BepInEx.Configuration
                     return;
                 }
                 this.value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged();
             }
         }
@@ -104,16 +101,14 @@ namespace BepInEx.Configuration
         public ICollection<ConfigDefinition> Keys => entries.Keys;
         public ConfigEntryBase this[ConfigDefinition key] => entries[key];
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => Bind(section, key, defaultValue, new ConfigDescription(description));
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             ConfigDefinition definition = new ConfigDefinition(section, key);
             if (entries.TryGetValue(definition, out ConfigEntryBase existing))
             {
                 return (ConfigEntry<T>)existing;
             }
-            ConfigEntry<T> entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
+            ConfigEntry<T> entry = new ConfigEntry<T>(this, definition, defaultValue, new ConfigDescription(description));
             entries[definition] = entry;
             loading = true;
             if (orphaned.Remove(definition, out string text))
@@ -247,8 +242,6 @@ namespace BepInEx.Configuration
 
         /// <summary>True on the frame the main key goes down while every modifier is held.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && (Modifiers ?? Array.Empty<KeyCode>()).All(Input.GetKey);
-
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && (Modifiers ?? Array.Empty<KeyCode>()).All(Input.GetKey);
 
         public static KeyboardShortcut Deserialize(string text)
         {

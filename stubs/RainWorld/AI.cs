@@ -27,7 +27,6 @@ public struct MovementConnection
     public IntVector2 DestTile => destinationCoord.Tile;
     public static bool operator ==(MovementConnection a, MovementConnection b) => a.type == b.type && a.startCoord == b.startCoord && a.destinationCoord == b.destinationCoord;
     public static bool operator !=(MovementConnection a, MovementConnection b) => !(a == b);
-    public override string ToString() => type + " " + startCoord + " -> " + destinationCoord;
 }
 
 public interface IUseARelationshipTracker

@@ -16,7 +16,6 @@ public struct WorldCoordinate : IEquatable<WorldCoordinate>
     public override int GetHashCode() => (room * 1000 + x) * 1000 + y;
     public static bool operator ==(WorldCoordinate a, WorldCoordinate b) => a.Equals(b);
     public static bool operator !=(WorldCoordinate a, WorldCoordinate b) => !a.Equals(b);
-    public override string ToString() => $"{room}:({x}, {y})";
 }
 
 public struct EntityID
@@ -24,12 +23,11 @@ public struct EntityID
     public int spawner, number;
     public EntityID(int spawner, int number) { this.spawner = spawner; this.number = number; }
     public int RandomSeed => number;
-    public override string ToString() => "ID." + spawner + "." + number;
 }
 
 public class PathCost
 {
-    public enum Legality { Allowed, Unwanted, Unallowed, IllegalConnection, IllegalTile, SolidTile }
+    public enum Legality { Allowed, Unwanted, IllegalConnection, IllegalTile }
     public float resistance;
     public Legality legality;
     public PathCost(float resistance, Legality legality) { this.resistance = resistance; this.legality = legality; }
@@ -38,9 +36,8 @@ public class PathCost
 
 public class AItile
 {
-    public enum Accessibility { OffScreen, Floor, Corridor, Climb, Wall, Ceiling, Air, Solid }
+    public enum Accessibility { Floor, Corridor, Climb, Wall, Air, Solid }
     public Accessibility acc;
-    public bool narrowSpace;
     public AItile(Accessibility acc) { this.acc = acc; }
 }
 
@@ -62,7 +59,7 @@ public class TileConnectionResistance
 
 public class CreatureCommunities
 {
-    public enum CommunityID { None, All, Lizards }
+    public enum CommunityID { None }
 }
 
 public class CreatureTemplate
@@ -79,14 +76,13 @@ public class CreatureTemplate
 
     public struct Relationship
     {
-        public enum Type { DoesntTrack, Ignores, Eats, Afraid, Attacks, Uncomfortable, StayOutOfWay }
+        public enum Type { DoesntTrack, Ignores, Eats, Afraid, Attacks, Uncomfortable }
         public Type type;
         public float intensity;
         public Relationship(Type type, float intensity) { this.type = type; this.intensity = intensity; }
-        public override string ToString() => type + " " + intensity;
     }
 
-    public enum WaterRelationship { AirOnly, AirAndSurface, Amphibious, WaterOnly }
+    public enum WaterRelationship { AirAndSurface, Amphibious }
 
     public Type type;
     public string name;
@@ -148,7 +144,6 @@ public class CreatureTemplate
     public Relationship CreatureRelationship(CreatureTemplate other) => relationships[other.type.Index];
     public PathCost AccessibilityResistance(AItile.Accessibility acc) => pathingPreferencesTiles[(int)acc];
     public PathCost ConnectionResistance(MovementConnection.MovementType type) => pathingPreferencesConnections[(int)type];
-    public override string ToString() => name;
 }
 
 public static class StaticWorld
@@ -239,7 +234,6 @@ public class AbstractWorldEntity
     public World world;
     public WorldCoordinate pos;
     public EntityID ID;
-    public bool slatedForDeletion;
     public AbstractRoom Room => world.GetAbstractRoom(pos.room);
 }
 
@@ -312,7 +306,6 @@ public class CreatureState
 
 public class HealthState : CreatureState
 {
-    public float health = 1f;
     public HealthState(AbstractCreature creature) : base(creature) { }
 }
 
@@ -333,18 +326,13 @@ public class AbstractCreature : AbstractPhysicalObject
 {
     public struct Personality
     {
-        public float dominance, aggression, bravery, energy, nervous, sympathy;
+        public float dominance;
 
         public Personality(EntityID ID)
         {
             int seed = UnityEngine.Random.seed;
             UnityEngine.Random.seed = ID.RandomSeed;
             dominance = UnityEngine.Random.value;
-            aggression = UnityEngine.Random.value;
-            bravery = UnityEngine.Random.value;
-            energy = UnityEngine.Random.value;
-            nervous = UnityEngine.Random.value;
-            sympathy = UnityEngine.Random.value;
             UnityEngine.Random.seed = seed;
         }
     }

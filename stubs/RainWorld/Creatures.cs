@@ -6,12 +6,9 @@ using UnityEngine;
 
 public interface IPlayerEdible
 {
-    int BitesLeft { get; }
     int FoodPoints { get; }
     bool Edible { get; }
-    bool AutomaticPickUp { get; }
     void BitByPlayer(Creature.Grasp grasp, bool eu);
-    void ThrowByPlayer();
 }
 
 public class Player : Creature
@@ -22,7 +19,7 @@ public class Player : Creature
         public int x, y, downDiagonal;
     }
 
-    public enum ObjectGrabability { CantGrab, OneHand, BigOneHand, TwoHands, Drag }
+    public enum ObjectGrabability { CantGrab, OneHand }
 
     public int foodInStomach;
 
@@ -149,7 +146,7 @@ public class PlayerCarryableItem : PhysicalObject
 
 public abstract class Weapon : PlayerCarryableItem
 {
-    public enum Mode { Free, Thrown, StuckInCreature, Carried }
+    public enum Mode { Free, Thrown }
     public Mode mode;
     public Creature thrownBy;
 

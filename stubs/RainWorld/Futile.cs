@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class FNode
 {
-    public float x, y, rotation, scaleX = 1f, scaleY = 1f, alpha = 1f;
+    public float x, y, rotation, scaleX = 1f, scaleY = 1f;
     public bool isVisible = true;
     public FContainer container { get; internal set; }
 
@@ -22,7 +22,6 @@ public class FNode
 public class FContainer : FNode
 {
     readonly List<FNode> children = new List<FNode>();
-    public IReadOnlyList<FNode> Children => children;
 
     public void AddChild(FNode node)
     {
@@ -44,7 +43,7 @@ public class FSprite : FNode
 {
     public FAtlasElement element;
     public Color color = Color.white;
-    public float anchorX = 0.5f, anchorY = 0.5f;
+    public float anchorY = 0.5f;
 
     public FSprite(string elementName, bool quadType = true)
     {
@@ -55,8 +54,7 @@ public class FSprite : FNode
 public class FLabel : FNode
 {
     public string fontName, text;
-    public Color color = Color.white;
-    public float anchorX = 0.5f, anchorY = 0.5f;
+    public float anchorX = 0.5f;
 
     public FLabel(string fontName, string text)
     {

@@ -19,7 +19,6 @@ public interface IDrawable
     void InitiateSprites(RoomCamera.SpriteLeaser sLeaser, RoomCamera rCam);
     void DrawSprites(RoomCamera.SpriteLeaser sLeaser, RoomCamera rCam, float timeStacker, Vector2 camPos);
     void ApplyPalette(RoomCamera.SpriteLeaser sLeaser, RoomCamera rCam, RoomPalette palette);
-    void AddToContainer(RoomCamera.SpriteLeaser sLeaser, RoomCamera rCam, FContainer newContatiner);
 }
 
 public class BodyChunk
@@ -242,7 +241,7 @@ public abstract class PhysicalObject : UpdatableAndDeletable
 
 public abstract class Creature : PhysicalObject
 {
-    public enum DamageType { Blunt, Stab, Bite, Water, Explosion, Electric }
+    public enum DamageType { Blunt, Stab }
 
     public class Grasp
     {
@@ -274,7 +273,6 @@ public abstract class Creature : PhysicalObject
     public int stun, shortcutDelay;
     public IntVector2? enteringShortCut;
     public WorldCoordinate NPCTransportationDestination;
-    public bool inShortcut;
 
     protected Creature(AbstractCreature abstractCreature, World world) : base(abstractCreature)
     {
@@ -373,7 +371,6 @@ public abstract class Creature : PhysicalObject
             c.vel = dir * 2f;
         }
         shortcutDelay = 20;
-        inShortcut = false;
     }
 }
 
@@ -401,7 +398,7 @@ public abstract class AirBreatherCreature : Creature
 
 public class GraphicsModule : IDrawable
 {
-    public class BodyPart { public Vector2 pos, lastPos, vel; }
+    public class BodyPart { }
 
     public PhysicalObject owner;
     public BodyPart[] bodyParts = new BodyPart[0];

@@ -46,13 +46,6 @@ public struct HSLColor
 {
     public float hue, saturation, lightness;
 
-    public HSLColor(float hue, float saturation, float lightness)
-    {
-        this.hue = hue;
-        this.saturation = saturation;
-        this.lightness = lightness;
-    }
-
     public Color rgb
     {
         get

@@ -30,7 +30,7 @@ public struct RoomPalette
 
 public struct ShortcutData
 {
-    public enum Type { Normal, RoomExit, CreatureHole, NPCTransportation, DeadEnd, RegionTransportation }
+    public enum Type { Normal, CreatureHole, NPCTransportation, DeadEnd }
     public Type shortCutType;
     public IntVector2 StartTile, DestTile;
 }
@@ -43,11 +43,8 @@ public class World
         public int TimeUntilRain => cycleLength - timer;
     }
 
-    public RainWorldGame game;
     public RainCycle rainCycle = new RainCycle();
     public List<AbstractRoom> abstractRooms = new List<AbstractRoom>();
-
-    public World(RainWorldGame game) { this.game = game; }
 
     public AbstractRoom GetAbstractRoom(int index) => abstractRooms.FirstOrDefault(r => r.index == index);
 }
@@ -251,9 +248,7 @@ public class Room
     public Vector2 MiddleOfTile(int x, int y) => new Vector2(x * 20f + 10f, y * 20f + 10f);
     public Vector2 MiddleOfTile(IntVector2 pos) => MiddleOfTile(pos.x, pos.y);
     public Vector2 MiddleOfTile(Vector2 pos) => MiddleOfTile(GetTilePosition(pos));
-    public Vector2 MiddleOfTile(WorldCoordinate pos) => MiddleOfTile(pos.x, pos.y);
     public ShortcutData shortcutData(IntVector2 pos) => shortcuts.TryGetValue(pos, out ShortcutData data) ? data : default;
-    public ShortcutData shortcutData(Vector2 pos) => shortcutData(GetTilePosition(pos));
     public IEnumerable<ShortcutData> Shortcuts => shortcuts.Values;
     public int DenNode() => shortcuts.Values.ToList().FindIndex(s => s.shortCutType == ShortcutData.Type.CreatureHole);
     public IntVector2 DenEntrance(int node) => shortcuts.Values.ElementAt(node).StartTile;
@@ -350,7 +345,6 @@ public class Room
             if (obj is PhysicalObject p)
             {
                 abstractRoom.entities.Remove(p.abstractPhysicalObject);
-                p.abstractPhysicalObject.slatedForDeletion = true;
             }
         }
     }
@@ -400,7 +394,6 @@ public class ShortcutHandler
         ShortcutData data = room.shortcutData(entrance);
         creature.graphicsModule?.SuckedIntoShortCut(room.MiddleOfTile(entrance));
         room.RemoveObject(creature);
-        creature.inShortcut = true;
         if (data.shortCutType == ShortcutData.Type.CreatureHole)
         {
             creature.abstractCreature.InDen = true;
@@ -434,8 +427,8 @@ public class RainWorldGame : MainLoopProcess
 
     public RainWorldGame()
     {
-        world = new World(this);
-        cameras = new[] { new RoomCamera(this) };
+        world = new World();
+        cameras = new[] { new RoomCamera() };
     }
 
     public EntityID GetNewID() => new EntityID(-1, ++nextID);
@@ -491,16 +484,14 @@ public class RoomCamera
         }
     }
 
-    public RainWorldGame game;
     public Room room;
     public Vector2 pos;
     public RoomPalette currentPalette = new RoomPalette { blackColor = new Color(0.01f, 0.01f, 0.01f) };
     public readonly List<SpriteLeaser> spriteLeasers = new List<SpriteLeaser>();
     readonly Dictionary<string, FContainer> containers = new Dictionary<string, FContainer>();
 
-    public RoomCamera(RainWorldGame game)
+    public RoomCamera()
     {
-        this.game = game;
         foreach (string name in new[] { "Background", "Midground", "Foreground", "HUD" })
         {
             containers[name] = new FContainer();
@@ -511,7 +502,15 @@ public class RoomCamera
 
     public void MoveCamera(Room newRoom) => room = newRoom;
 
-    public void NewObjectInRoom(IDrawable obj) => spriteLeasers.Add(new SpriteLeaser(obj, this));
+    /// <summary>A graphics module that gets a leaser again, as after a shortcut, is no longer culled.</summary>
+    public void NewObjectInRoom(IDrawable obj)
+    {
+        if (obj is GraphicsModule module)
+        {
+            module.culled = false;
+        }
+        spriteLeasers.Add(new SpriteLeaser(obj, this));
+    }
 
     public SpriteLeaser LeaserOf(IDrawable obj) => spriteLeasers.FirstOrDefault(l => l.drawableObject == obj);
 

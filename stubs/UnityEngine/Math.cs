@@ -16,31 +16,24 @@ namespace UnityEngine
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t); }
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
         public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1E-10f;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
         public override bool Equals(object o) => o is Vector2 v && this == v;
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
-        public override string ToString() => $"({x:F1}, {y:F1})";
     }
 
     public struct Vector3
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).magnitude < 1E-05f;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
         public override bool Equals(object o) => o is Vector3 v && this == v;
@@ -109,9 +102,7 @@ namespace UnityEngine
         public const float Rad2Deg = 180f / PI;
         public static float Abs(float f) => Math.Abs(f);
         public static float Min(float a, float b) => a < b ? a : b;
-        public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
-        public static int Max(int a, int b) => a > b ? a : b;
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Sin(float f) => (float)Math.Sin(f);
@@ -127,7 +118,8 @@ namespace UnityEngine
 
     /// <summary>
     /// Unity's global random numbers. Setting seed restarts the sequence, so the same seed rolls
-    /// the same values; reading seed gives the current state.
+    /// the same values; reading seed gives the current state. Each value is the state, stepped on,
+    /// then mixed, so that neighbouring seeds give unrelated sequences.
     /// </summary>
     public static class Random
     {
@@ -135,17 +127,18 @@ namespace UnityEngine
         public static int seed
         {
             get { return (int)state; }
-            set { state = (uint)value == 0 ? 0x9E3779B9u : (uint)value; }
+            set { state = (uint)value; }
         }
         static float Next()
         {
-            state ^= state << 13;
-            state ^= state >> 17;
-            state ^= state << 5;
-            return (state & 0xFFFFFF) / 16777216f;
+            state += 0x9E3779B9u;
+            uint z = state;
+            z = (z ^ (z >> 16)) * 0x85EBCA6Bu;
+            z = (z ^ (z >> 13)) * 0xC2B2AE35u;
+            z ^= z >> 16;
+            return (z & 0xFFFFFF) / 16777216f;
         }
         public static float value => Next();
-        public static float Range(float min, float max) => min + (max - min) * Next();
         public static int Range(int min, int max) => max <= min ? min : min + (int)(Next() * (max - min));
         public static Vector2 insideUnitCircle
         {

@@ -89,7 +89,6 @@ namespace UnityEngine
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public Transform transform => gameObject.transform;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
 
         internal virtual Component CloneFor(GameObject owner)
@@ -166,7 +165,6 @@ namespace UnityEngine
             live.Add(this);
         }
 
-        public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => activeSelfValue = value;
 
@@ -321,10 +319,7 @@ namespace UnityEngine
     {
         public static void Log(object message) => Console.WriteLine(message);
     }
-}
 
-namespace UnityEngine
-{
     public class Texture2D : Object
     {
         public int width, height;

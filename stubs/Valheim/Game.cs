@@ -6,17 +6,17 @@ using UnityEngine;
 
 public class HitData
 {
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak }
+    public enum DamageModifier { Normal, Immune }
 
     public struct DamageModifiers
     {
-        public DamageModifier m_blunt, m_fire, m_frost;
+        public DamageModifier m_fire;
     }
 }
 
 public class Character : MonoBehaviour
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss }
+    public enum Faction { Players, Undead }
 
     public string m_name = "";
     public Faction m_faction;
@@ -30,8 +30,6 @@ public class Character : MonoBehaviour
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_tameable = null;
-        m_tameableMonsterAI = null;
         m_tamed = m_nview.GetZDO().GetBool(ZDOVars.s_tamed, m_tamed);
     }
 
@@ -134,7 +132,7 @@ public class EnvMan
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center }
+    public enum MessageType { Center }
     public static MessageHud instance;
     public readonly List<string> m_shown = new List<string>();
 

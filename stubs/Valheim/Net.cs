@@ -33,9 +33,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => UserID + ":" + ID;
 }
 
 public static class ZDOVars
@@ -131,7 +128,6 @@ public class ZNetView : MonoBehaviour
     }
 
     public ZDO GetZDO() => m_zdo;
-    public bool IsValid() => m_zdo != null && m_zdo.IsValid();
 }
 
 public class ZNetScene
@@ -262,7 +258,8 @@ public class ZRoutedRpc
 
     public ZRoutedRpc(long id) { instance = this; m_id = id; }
 
-    public void Register<T>(string name, Action<long, T> f) => functions[name.GetStableHashCode()] = (sender, p) => f(sender, (T)p);
+    /// <summary>Takes a name once; a second registration of it throws, as in the game.</summary>
+    public void Register<T>(string name, Action<long, T> f) => functions.Add(name.GetStableHashCode(), (sender, p) => f(sender, (T)p));
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddPeer(ZNetPeer peer) => peers.Add(peer);

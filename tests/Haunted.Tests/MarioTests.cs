@@ -113,6 +113,8 @@ namespace Haunted.Tests
             Hold(8, 18);
             Assert.InRange(room.GetTilePosition(mario.firstChunk.pos).x, 8, 10);
             Assert.Same(room, mario.room);
+            Assert.Contains(Hold(8, 10), s => s.StartsWith("MarioRun"));
+            Assert.False(Sprite(1).isVisible);
         }
 
         [Fact]

@@ -61,6 +61,11 @@ namespace Haunted.Tests
             Assert.Null(leader.AI.walkWithRat);
             Host.Run(room, 1);
             Assert.Equal(rat.AI.walkWithRat, rat.AI.pathFinder.GetDestination);
+            WorldCoordinate spot = rat.AI.walkWithRat.Value;
+            leader.Destroy();
+            Host.Run(room, 300);
+            Assert.Null(rat.AI.walkWithRat);
+            Assert.NotEqual(spot, rat.AI.pathFinder.GetDestination);
         }
 
         [Fact]

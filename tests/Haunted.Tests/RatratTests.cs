@@ -206,6 +206,18 @@ namespace Haunted.Tests
             rare.graphicsModule.ApplyPalette(camera.LeaserOf(rare.graphicsModule), camera, camera.currentPalette);
             Assert.Equal(rareColour, Sprites(rare)[0].color);
             Assert.Equal(next, UnityEngine.Random.value);
+
+            int whites = 0, rares = 0;
+            for (int id = 1; id <= 1000; id++)
+            {
+                plain.abstractCreature.ID = new EntityID(-1, id);
+                plain.graphicsModule.ApplyPalette(camera.LeaserOf(plain.graphicsModule), camera, camera.currentPalette);
+                Color c = Sprites(plain)[0].color;
+                whites += c == Color.white ? 1 : 0;
+                rares += c != Color.white && c != camera.currentPalette.blackColor ? 1 : 0;
+            }
+            Assert.InRange(whites, 30, 60);
+            Assert.InRange(rares, 5, 25);
         }
     }
 }

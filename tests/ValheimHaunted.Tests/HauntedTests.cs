@@ -330,12 +330,14 @@ namespace ValheimHaunted.Tests
         }
 
         [Fact]
-        public void V10_TheServersSettingsReachAClient()
+        public void V10_TheServersSettingsReachEachClient()
         {
             Load("numberOfBats = 4\nghostAttacks = true\n", server: true);
-            ZNetPeer client = new ZNetPeer(new ZRpc(), 2);
+            ZNetPeer client = new ZNetPeer(new ZRpc(), 2), second = new ZNetPeer(new ZRpc(), 3);
             ZRoutedRpc.instance.AddPeer(client);
+            ZRoutedRpc.instance.AddPeer(second);
             ZPackage sent = Assert.Single(client.m_rpc.m_sent);
+            Assert.Equal(sent.GetArray(), Assert.Single(second.m_rpc.m_sent).GetArray());
             UnityEngine.Object.Destroy(manager);
 
             Load("numberOfBats = 0\n", server: false);

@@ -2,11 +2,9 @@ using BepInEx;
 using BepInEx.Configuration;
 using UnityEngine;
 
-namespace soldavex.ValheimMods
-{
-  /// <summary>The plugin's settings, bound from its BepInEx config file.</summary>
-  public static class Cfg
-  {
+namespace soldavex.ValheimMods {
+  // The plugin's settings, bound from its BepInEx config file.
+  public static class Cfg {
     public static ConfigEntry<bool> despawnInDay;
     public static ConfigEntry<bool> ghostAttacks;
     public static ConfigEntry<KeyboardShortcut> summonGhostKey;
@@ -26,7 +24,7 @@ namespace soldavex.ValheimMods
       debugLevel = plugin.Config.Bind("General", "debugLevel", Logging.LogLevels.Info, "Debug, Info, Warning or Error");
     }
 
-    /// <summary>True on the frame the key (with its modifiers) goes down.</summary>
+    // True on the frame the key (with its modifiers) goes down.
     public static bool IsKeyPressed(this ConfigEntry<KeyboardShortcut> key)
     {
       return key.Value.IsDown();

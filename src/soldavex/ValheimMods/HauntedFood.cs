@@ -1,10 +1,8 @@
 using UnityEngine;
 
-namespace soldavex.ValheimMods
-{
-  public partial class Haunted
-  {
-    /// <summary>Finds a food item by prefab name, once; later calls take it from foodItems.</summary>
+namespace soldavex.ValheimMods {
+  public partial class Haunted {
+    // Finds a food item by prefab name, once; later calls take it from foodItems.
     static bool TryGetFoodItems(string name, out ItemDrop item)
     {
       if (!foodItems.TryGetValue(name, out item))

@@ -1,13 +1,9 @@
 using BepInEx.Logging;
 
-namespace soldavex.ValheimMods
-{
-  /// <summary>
-  /// Writes through BepInEx's log; a line shows when its level is at or above the level set in
-  /// Cfg.debugLevel, or the level given here until the settings are bound.
-  /// </summary>
-  public class Logging
-  {
+namespace soldavex.ValheimMods {
+  // Writes through BepInEx's log; a line shows when its level is at or above the level set in
+  // Cfg.debugLevel, or the level given here until the settings are bound.
+  public class Logging {
     public enum LogLevels
     {
       Debug,

@@ -2,18 +2,15 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 
-namespace soldavex.ValheimMods
-{
-  /// <summary>
-  /// In a multiplayer game the server's settings count: when a peer connects, the server sends
-  /// every entry of its config file through ZRoutedRpc in a ZPackage, and a client takes them into
-  /// its own entries.
-  /// </summary>
-  public class ServerConfiguration
-  {
+namespace soldavex.ValheimMods {
+  // In a multiplayer game the server's settings count: when a peer connects, the server sends
+  // every entry of its config file through ZRoutedRpc in a ZPackage, and a client takes them into
+  // its own entries.
+  public class ServerConfiguration {
     public static ServerConfiguration Instance = new ServerConfiguration();
     private const string RpcName = "Haunted_ServerConfiguration";
     private ConfigFile config;
+    private ZRoutedRpc registeredOn;
 
     public void Setup(ConfigFile config, BaseUnityPlugin plugin)
     {
@@ -21,11 +18,15 @@ namespace soldavex.ValheimMods
     }
 
     [HarmonyPatch(typeof(ZRoutedRpc), nameof(ZRoutedRpc.AddPeer))]
-    static class ZRoutedRpc_AddPeer_Patch
-    {
+    static class ZRoutedRpc_AddPeer_Patch {
       static void Postfix(ZRoutedRpc __instance, ZNetPeer peer)
       {
-        __instance.Register<ZPackage>(RpcName, Instance.RPC_ReceiveConfiguration);
+        // The game takes a name once on each ZRoutedRpc, and AddPeer runs for every peer.
+        if (Instance.registeredOn != __instance)
+        {
+          Instance.registeredOn = __instance;
+          __instance.Register<ZPackage>(RpcName, Instance.RPC_ReceiveConfiguration);
+        }
         if (ZNet.instance.IsServer() && Instance.config != null)
         {
           __instance.InvokeRoutedRPC(peer.m_uid, RpcName, Instance.Pack());

@@ -1,10 +1,8 @@
 using UnityEngine;
 
-namespace soldavex.ValheimMods
-{
-  /// <summary>The game's prefabs by name and by hash.</summary>
-  public static class Utils
-  {
+namespace soldavex.ValheimMods {
+  // The game's prefabs by name and by hash.
+  public static class Utils {
     public static GameObject GetPrefab(string name)
     {
       return ZNetScene.instance.GetPrefab(name);
