@@ -85,10 +85,11 @@ namespace Haunted
         }
         public override void Destroy()
         {
-            // The label is not one of sLeaser's sprites, so it is hidden and emptied here rather
-            // than removed with the leaser.
+            // The label is not one of sLeaser's sprites, so it is hidden, emptied and taken out of
+            // its container here rather than removed with the leaser.
             label.isVisible = false;
             label.text = string.Empty;
+            label.RemoveFromContainer();
             base.Destroy();
         }
         public override void AddToContainer(RoomCamera.SpriteLeaser sLeaser, RoomCamera rCam, FContainer newContatiner)

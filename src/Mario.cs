@@ -225,7 +225,7 @@ public class Mario : Creature
         bodyChunks[0].vel = Vector2.Lerp(bodyChunks[0].vel, new Vector2(bodyChunks[0].vel.x, 17f), 0.5f);
 
         bodyChunks[1].vel += new Vector2(0f, 17f);
-        bodyChunks[1].vel = Vector2.Lerp(bodyChunks[0].vel, new Vector2(bodyChunks[0].vel.x, 17f), 0.5f);
+        bodyChunks[1].vel = Vector2.Lerp(bodyChunks[1].vel, new Vector2(bodyChunks[1].vel.x, 17f), 0.5f);
         timeOffGround = 0;
     }
 

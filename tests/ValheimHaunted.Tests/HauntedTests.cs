@@ -284,8 +284,8 @@ namespace ValheimHaunted.Tests
         {
             Load();
             global::Console console = global::Console.instance;
-            console.TryRunCommand("haunted loglevel=Debug");
-            Assert.Equal("Reset loglevel=Debug", LastConsoleLine);
+            console.TryRunCommand("haunted LogLevel=Debug");
+            Assert.Equal("Reset loglevel=debug", LastConsoleLine);
             Assert.Equal(Logging.LogLevels.Debug, Cfg.debugLevel.Value);
             Assert.Contains("debugLevel = Debug", File.ReadAllText(ConfigPath));
 

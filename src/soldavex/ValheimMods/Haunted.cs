@@ -159,8 +159,8 @@ namespace soldavex.ValheimMods {
           if(lctext.StartsWith(LcMod))
           {
             // The command text is everything after the mod name and one separator character. For
-            // example "haunted loglevel=Debug" gives "loglevel=Debug".
-            string command = lctext.Length > Haunted.LcMod.Length ? text.Substring(Haunted.LcMod.Length+1).Trim() : string.Empty;
+            // example "haunted loglevel=Debug" gives "loglevel=debug".
+            string command = lctext.Length > Haunted.LcMod.Length ? lctext.Substring(Haunted.LcMod.Length+1).Trim() : string.Empty;
             Log.Debug(Mod+" Configuration command: " + command);
             if(command.Equals("config"))
             {
@@ -181,7 +181,7 @@ namespace soldavex.ValheimMods {
                 switch (key)
                 {
                   case "loglevel" :   Logging.LogLevels level;
-                                      if(Enum.TryParse(value, out level))
+                                      if(Enum.TryParse(value, true, out level))
                                       {
                                         Cfg.debugLevel.Value     = level;
                                       }
@@ -390,7 +390,7 @@ namespace soldavex.ValheimMods {
           }
         }
 
-        monsterAI.m_consumeItems = foodList;
+        monsterAI.m_consumeItems = new List<ItemDrop>(foodList);
       }
 
       // Allegiance isn't enough to immobilize them
